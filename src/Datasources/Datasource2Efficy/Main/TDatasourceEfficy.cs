@@ -63,7 +63,7 @@ namespace RUCS2017DatasourceEfficy
                     List<string> words3 = new List<string>();
 
                     // get the company list
-                    foreach (var nodeName in inputc)
+                    foreach (var nodeName in inputc.Skip(countTotal))
                     {
                         words3 = nodeName.ToList();
 
@@ -79,6 +79,11 @@ namespace RUCS2017DatasourceEfficy
                         }
                     }
 
+                    if (aList.Count >= aRequestSize)
+                    {
+                        return true;
+                    }
+
                     XDocument docp = XDocument.Parse(spers);
                     _compPhoneNumbers.Sort();
 
@@ -88,7 +93,7 @@ namespace RUCS2017DatasourceEfficy
                     List<string> words = new List<string>();
 
                     //get the contact person list
-                    foreach (var nodeName in inputp)
+                    foreach (var nodeName in inputp.Skip(countTotal - inputc.Count()))
                     {
                         words = nodeName.ToList();
 
