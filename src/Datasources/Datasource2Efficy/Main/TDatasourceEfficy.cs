@@ -225,37 +225,33 @@ namespace RUCS2017DatasourceEfficy
         {
             try
             {
-                String PhoneNr1 = aPhoneNr1;
-                String PhoneNr2 = aPhoneNr2;
-                String PhoneNr3 = aPhoneNr3;
-
                 String fullId = aIdentifier.ToString();
                 String name = aContactName.ToString();
 
-                if (fullId == "" || (PhoneNr1 == "" && aPhoneNr2 == "" && aPhoneNr3 == ""))
+                if (fullId == "" || (aPhoneNr1 == "" && aPhoneNr2 == "" && aPhoneNr3 == ""))
                     return null;
 
-                if (!String.IsNullOrEmpty(PhoneNr1))
+                if (!String.IsNullOrEmpty(aPhoneNr1))
                 {
-                    _compPhoneNumbers.Add(PhoneNr1);
+                    _compPhoneNumbers.Add(aPhoneNr1);
                 }
 
-                if (!String.IsNullOrEmpty(PhoneNr2))
+                if (!String.IsNullOrEmpty(aPhoneNr2))
                 {
-                    _compPhoneNumbers.Add(PhoneNr2);
+                    _compPhoneNumbers.Add(aPhoneNr2);
                 }
 
-                if (!String.IsNullOrEmpty(PhoneNr3))
+                if (!String.IsNullOrEmpty(aPhoneNr3))
                 {
-                    _compPhoneNumbers.Add(PhoneNr3);
+                    _compPhoneNumbers.Add(aPhoneNr3);
                 }
 
                 String[] record = new String[7];
                 record[0] = fullId;
                 record[1] = name;
-                record[2] = PhoneNr1;
-                record[3] = PhoneNr2;
-                record[4] = PhoneNr3;
+                record[2] = aPhoneNr1;
+                record[3] = aPhoneNr2;
+                record[4] = aPhoneNr3;
 
                 if (_efficy11)
                 {
