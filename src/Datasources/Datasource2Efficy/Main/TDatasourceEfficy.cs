@@ -60,14 +60,10 @@ namespace RUCS2017DatasourceEfficy
                     var inputc = from c in XDocument.Parse(scomp).Root.Descendants("row")
                                  select new[] { c.Element("K_COMPANY").Value, c.Element("NAME").Value, c.Element("PHONE1").Value, c.Element("PHONE2").Value, c.Element("PHONE3").Value };
 
-                    List<string> words3 = new List<string>();
-
                     // get the company list
-                    foreach (var nodeName in inputc.Skip(countTotal))
+                    foreach (var company in inputc.Skip(countTotal))
                     {
-                        words3 = nodeName.ToList();
-
-                        String[] row = ContactRecordCompany(words3[0], words3[1], words3[2], words3[3], words3[4]);
+                        String[] row = ContactRecordCompany(company[0], company[1], company[2], company[3], company[4]);
                         countTotal++;
 
                         if (row != null)
@@ -90,14 +86,10 @@ namespace RUCS2017DatasourceEfficy
                     var inputp = from p in docp.Root.Descendants("row")
                                  select new[] { p.Element("K_CONTACT").Value, p.Element("FIRSTNAME").Value, p.Element("MIDDLENAME").Value, p.Element("NAME").Value, p.Element("PHONE1").Value, p.Element("PHONE2").Value, p.Element("PHONE3").Value };
 
-                    List<string> words = new List<string>();
-
                     //get the contact person list
-                    foreach (var nodeName in inputp.Skip(countTotal - inputc.Count()))
+                    foreach (var contact in inputp.Skip(countTotal - inputc.Count()))
                     {
-                        words = nodeName.ToList();
-
-                        String[] row = ContactRecordPerson(words[0], words[1], words[2], words[3], words[4], words[5], words[6]);
+                        String[] row = ContactRecordPerson(contact[0], contact[1], contact[2], contact[3], contact[4], contact[5], contact[6]);
                         countTotal++;
 
                         if (row != null)
