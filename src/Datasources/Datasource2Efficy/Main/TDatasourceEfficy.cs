@@ -370,7 +370,7 @@ namespace RUCS2017DatasourceEfficy
 
         protected override Int32? GetTotal()
         {
-            int countContact = 0;
+            int countCompany = 0;
             int countPerson = 0;
 
             LoginCompany();
@@ -378,30 +378,30 @@ namespace RUCS2017DatasourceEfficy
             var inputC = from c in XDocument.Parse(scomp).Root.Descendants("row")
                          select c.Element("K_COMPANY").Value;
 
-            List<string> words = new List<string>();
+            List<string> identifiers = new List<string>();
 
-            foreach (var nodeName in inputC)
+            foreach (var identifier in inputC)
             {
-                words.Add(nodeName);
+                identifiers.Add(identifier);
             }
 
-            countContact = words.Count();
+            countCompany = identifiers.Count();
 
             LoginPerson();
 
             var inputP = from p in XDocument.Parse(spers).Root.Descendants("row")
                          select p.Element("K_CONTACT").Value;
 
-            words = new List<string>();
+            identifiers = new List<string>();
 
-            foreach (var nodeName in inputP)
+            foreach (var identifier in inputP)
             {
-                words.Add(nodeName);
+                identifiers.Add(identifier);
             }
 
-            countPerson = words.Count();
+            countPerson = identifiers.Count();
 
-            return countContact + countPerson;
+            return countCompany + countPerson;
         }
 
         protected void LoginCompany()
