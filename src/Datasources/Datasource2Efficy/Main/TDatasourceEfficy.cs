@@ -195,7 +195,7 @@ namespace RUCS2017DatasourceEfficy
                     //to Efficy 11
                     record[5] = mSettings.Url + "/view/Cont/" + fullId;
                 }
-                else if (!_efficy11)
+                else
                 {
                     //older Efficy versions
                     record[5] = mSettings.Url + "/dialog?page=remote/DialogOperation&action=View('Cont'," + fullId + ")&close=T";
@@ -250,7 +250,7 @@ namespace RUCS2017DatasourceEfficy
                     //to Efficy 11
                     record[5] = mSettings.Url + "/view/Comp/" + fullId;
                 }
-                else if (!_efficy11)
+                else
                 {
                     //older Efficy versions
                     record[5] = mSettings.Url + "/dialog?page=remote/DialogOperation&action=View('Comp'," + fullId + ")&close=T";
